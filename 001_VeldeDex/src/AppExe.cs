@@ -1,0 +1,43 @@
+using log4net;
+using Quartz;
+using System;
+using System.Diagnostics;
+using System.Text;
+
+namespace VeldeDex
+{
+    /// <summary>
+    /// Starts an external program; a launch failure is only logged and the job still completes.
+    /// </summary>
+    public class AppExe : IJob
+    {
+        private static ILog logger = LogManager.GetLogger(typeof(AppExe).Name);
+
+        public void Execute(IJobExecutionContext context)
+        {
+            try
+            {
+                var key = context.JobDetail.Key;
+                var dataMap = context.JobDetail.JobDataMap;
+
+                string path= dataMap.GetString("tbExePercorsoProcesso");
+                string parameters = dataMap.GetString("tbExeParametri");
+
+                // An empty argument string uses the single-argument overload, so no empty argument
+                // list is passed.
+                if (!string.IsNullOrEmpty(parameters))
+                {
+                    System.Diagnostics.Process.Start(path, parameters);
+                }
+                else
+                {
+                    System.Diagnostics.Process.Start(path);
+                }
+            }
+            catch (Exception exc)
+            {
+                logger.Error("AppExe - Execute -> " + exc.Message);
+            }
+        }
+    }
+}
