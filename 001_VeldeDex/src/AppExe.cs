@@ -1,6 +1,7 @@
 using log4net;
 using Quartz;
 using System;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Text;
 
@@ -13,7 +14,7 @@ namespace VeldeDex
     {
         private static ILog logger = LogManager.GetLogger(typeof(AppExe).Name);
 
-        public void Execute(IJobExecutionContext context)
+        public async Task Execute(IJobExecutionContext context)
         {
             try
             {

@@ -1,5 +1,6 @@
 using Quartz;
 using System;
+using System.Threading.Tasks;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -17,7 +18,7 @@ namespace VeldeDex
     {
         private static ILog logger = LogManager.GetLogger(typeof(CvsFtp).Name);
 
-        public void Execute(IJobExecutionContext context)
+        public async Task Execute(IJobExecutionContext context)
         {
             var key = context.JobDetail.Key;
             var dataMap = context.JobDetail.JobDataMap;

@@ -1,6 +1,7 @@
 using VelroVelImportXMLCommon;
 using Quartz;
 using System;
+using System.Threading.Tasks;
 using System.Text;
 using log4net;
 
@@ -13,7 +14,7 @@ namespace VeldeDex
     {
         private static ILog logger = LogManager.GetLogger(typeof(ImportExportXML).Name);
 
-        public void Execute(IJobExecutionContext context)
+        public async Task Execute(IJobExecutionContext context)
         {
             var key = context.JobDetail.Key;
             var dataMap = context.JobDetail.JobDataMap;

@@ -45,21 +45,21 @@ namespace VeldeDex
             ConnectionString = string.Format(@"Data Source={0};Version=3;", dbPath);
 
             schedFact = new StdSchedulerFactory();
-            sched = schedFact.GetScheduler();
+            sched = schedFact.GetScheduler().GetAwaiter().GetResult();
             sched.Start();
         }
         public void Clear()
         {
             if (!sched.IsShutdown)
             {
-                sched.Clear();
+                sched.Clear().GetAwaiter().GetResult();
             }
 
         }
 
         public void Shutdown()
         {
-            sched.Shutdown();
+            sched.Shutdown().GetAwaiter().GetResult();
         }
 
 
@@ -72,7 +72,7 @@ namespace VeldeDex
         {
             try
             {
-                sched.Clear();
+                sched.Clear().GetAwaiter().GetResult();
                 using (System.Data.SQLite.SQLiteConnection conn = new System.Data.SQLite.SQLiteConnection(ConnectionString))
                 {
                     // Rows of Type 2 (one-off, run once after a delay) are skipped unless
@@ -242,7 +242,7 @@ namespace VeldeDex
             }
             #endregion
 
-            sched.ScheduleJob(job, trigger);
+            sched.ScheduleJob(job, trigger).GetAwaiter().GetResult();
         }
         
 
