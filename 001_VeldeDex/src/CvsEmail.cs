@@ -113,9 +113,7 @@ namespace VeldeDex
                     // A missing or non-numeric port throws here, and the error is only logged.
                     smtpClient.Port = int.Parse(Port);
                     smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
-                    smtpClient.UseDefaultCredentials = true;
-                    // Setting Credentials replaces the default credentials chosen on the line
-                    // above.
+                    // Credentials are always set, so the default credentials are never used.
                     smtpClient.Credentials = new NetworkCredential(Username, PasswordMail);
                     smtpClient.Host = Host;
                     mail.Subject = subject;
@@ -130,8 +128,7 @@ namespace VeldeDex
                 }
                 catch (Exception Exc)
                 {
-                    // Errors from this mail job are logged with the CvsFtp prefix.
-                    logger.Error("CvsFtp - Execute "+ Exc.Message);
+                    logger.Error("CvsEmail - Execute "+ Exc.Message);
                 }                
             }
         }
