@@ -9,9 +9,10 @@
 #   SMTP (python3-aiosmtpd)                 port 2525  mail in $SERVERS_DIR/mail
 # The SFTP server's host key fingerprint is written to $SERVERS_DIR/fingerprint.
 set -e
+(echo >/dev/tcp/127.0.0.1/14330) 2>/dev/null && { echo "servers already running"; exit 0; }
 D=${SERVERS_DIR:-/tmp/scheduler-servers}
 S=$(cd "$(dirname "$0")" && pwd)
-mkdir -p "$D/sql" "$D/ftp" "$D/mail" /run/sshd
+mkdir -p "$D/sql" "$D/ftp" /run/sshd
 id sftpuser >/dev/null 2>&1 || useradd -m sftpuser
 echo 'sftpuser:sftppw' | chpasswd
 [ -f "$D/hostkey" ] || ssh-keygen -q -t ed25519 -N '' -f "$D/hostkey"
