@@ -66,6 +66,11 @@ namespace Tests
 
             scheduler.Load(false, false);
             Assert.Equal("job6", jobs());
+
+            // An interval of zero is refused by Quartz, which ends the load in its catch.
+            Settings(dir, "INSERT INTO MAIN (ID, Type, Attivita, Parametro) VALUES (7, 1, 0, '/bin/true')");
+            scheduler.Load(true, false);
+            Assert.True(Logged("SchedulerCommon - Load -> "));
         }
 
         [Fact]
