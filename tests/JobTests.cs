@@ -46,11 +46,14 @@ namespace Tests
             Once(dir, 2, 3, SqlServer, db, SqlUser, SqlPassword, Query, "127.0.0.1:2121", "ftpuser", "ftppw", "/" + folder + "/byTime", "", ";", "False");
             Once(dir, 3, 3, SqlServer, db, SqlUser, SqlPassword, Query, "127.0.0.1", "sftpuser", "sftppw", "/home/sftpuser", folder, ";", "True", "2222", fingerprint);
             Once(dir, 4, 3, SqlServer, db, SqlUser, SqlPassword, Query, "127.0.0.1", "sftpuser", "sftppw", "/home/sftpuser", folder + "bad", ";", "True", "2222", "SHA256:x");
+            DateTime start = DateTime.Now;
             RunAtBoot();
 
-            string named = Path.Combine(ftp, "T_" + DateTime.Now.ToString("yyyyMMddhh") + ".csv"), sftp = $"/home/sftpuser/{folder}.csv";
-            Assert.True(WaitFor(() => File.Exists(named) && File.Exists(sftp) && Directory.GetFiles(Path.Combine(ftp, "byTime")).Length == 1
+            string sftp = $"/home/sftpuser/{folder}.csv";
+            Assert.True(WaitFor(() => Directory.GetFiles(ftp).Length == 1 && File.Exists(sftp) && Directory.GetFiles(Path.Combine(ftp, "byTime")).Length == 1
                 && Logged("DUE_SFTP - UploadFile")));
+            string named = Directory.GetFiles(ftp)[0];
+            Assert.Contains(Path.GetFileName(named), new[] { start, DateTime.Now }.Select(t => "T_" + t.ToString("yyyyMMddhh") + ".csv"));
             Assert.True(WaitFor(() => !File.Exists($"Temp/{folder}.csv")));
             Assert.Equal(Csv, File.ReadAllText(named));
             Assert.Equal(Csv, File.ReadAllText(sftp));
