@@ -38,6 +38,15 @@ namespace Tests
                 Assert.True(service.WaitForExit(20000));
             }
             Assert.Contains("Shutdown complete", File.ReadAllText(dir + "/RalleRia.log"));
+
+            // A start that throws ends the service rather than leaving it running with no schedule.
+            start.EnvironmentVariables["quartz.threadPool.threadCount"] = "ten";
+            using (Process failed = Process.Start(start))
+            {
+                bool ended = failed.WaitForExit(20000);
+                if (!ended) failed.Kill();
+                Assert.True(ended && failed.ExitCode != 0);
+            }
         }
 
         [Fact]

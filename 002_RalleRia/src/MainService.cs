@@ -49,6 +49,7 @@ namespace RalleRia
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -78,6 +79,8 @@ namespace RalleRia
         {
             try
             {
+                timer.Stop();
+
                 // The startup scheduler is shut down first; if it throws, the regular scheduler is
                 // left running.
                 scStart.Clear();
