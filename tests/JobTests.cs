@@ -42,7 +42,7 @@ namespace Tests
             string folder = Guid.NewGuid().ToString("N"), ftp = Path.Combine(Servers, "ftp", folder);
             Directory.CreateDirectory(Path.Combine(ftp, "byTime"));
             string fingerprint = File.ReadAllText(Path.Combine(Servers, "fingerprint")).Trim();
-            Once(dir, 1, 3, SqlServer, db, SqlUser, SqlPassword, Query, "127.0.0.1:2121", "ftpuser", "ftppw", "/" + folder, "T_<yyyy><mm><dd><hh>", ";", "False");
+            Once(dir, 1, 3, SqlServer, db, SqlUser, SqlPassword, Query, "127.0.0.1:2121", "ftpuser", "ftppw", "/" + folder, "T_<yyyy><mm><dd><hh><mm>", ";", "False");
             Once(dir, 2, 3, SqlServer, db, SqlUser, SqlPassword, Query, "127.0.0.1:2121", "ftpuser", "ftppw", "/" + folder + "/byTime", "", ";", "False");
             Once(dir, 3, 3, SqlServer, db, SqlUser, SqlPassword, Query, "127.0.0.1", "sftpuser", "sftppw", "/home/sftpuser", folder, ";", "True", "2222", fingerprint);
             Once(dir, 4, 3, SqlServer, db, SqlUser, SqlPassword, Query, "127.0.0.1", "sftpuser", "sftppw", "/home/sftpuser", folder + "bad", ";", "True", "2222", "SHA256:x");
@@ -53,7 +53,7 @@ namespace Tests
             Assert.True(WaitFor(() => Directory.GetFiles(ftp).Length == 1 && File.Exists(sftp) && Directory.GetFiles(Path.Combine(ftp, "byTime")).Length == 1
                 && Logged("DUE_SFTP - UploadFile")));
             string named = Directory.GetFiles(ftp)[0];
-            Assert.Contains(Path.GetFileName(named), new[] { start, DateTime.Now }.Select(t => "T_" + t.ToString("yyyyMMddhh") + ".csv"));
+            Assert.Contains(Path.GetFileName(named), new[] { start, DateTime.Now }.Select(t => "T_" + t.ToString("yyyyMMddHHmm") + ".csv"));
             Assert.True(WaitFor(() => !File.Exists($"Temp/{folder}.csv")));
             Assert.Equal(Csv, File.ReadAllText(named));
             Assert.Equal(Csv, File.ReadAllText(sftp));

@@ -95,13 +95,13 @@ namespace VeldeDex
                     }
                     else
                     {
-                        // Replacements run in order, so the first <mm> always receives the month
-                        // and the later minute rule never matches. "yyy" and "hh" give the year
-                        // and the 12-hour clock hour.
+                        // Replacements run in order: only the first <mm> receives the month, and a
+                        // later <mm> the minutes. "yyy" gives the year and "HH" the 24-hour clock
+                        // hour.
                         nomeFile = nomeFile.Replace("<yyyy>", DateTime.Now.ToString("yyy"));
-                        nomeFile = nomeFile.Replace("<mm>", DateTime.Now.ToString("MM"));
+                        nomeFile = new System.Text.RegularExpressions.Regex("<mm>").Replace(nomeFile, DateTime.Now.ToString("MM"), 1);
                         nomeFile = nomeFile.Replace("<dd>", DateTime.Now.ToString("dd"));
-                        nomeFile = nomeFile.Replace("<hh>", DateTime.Now.ToString("hh"));
+                        nomeFile = nomeFile.Replace("<hh>", DateTime.Now.ToString("HH"));
                         nomeFile = nomeFile.Replace("<mm>", DateTime.Now.ToString("mm"));
                     }
                     string NomeCompleto = nomeFile+ ".csv";

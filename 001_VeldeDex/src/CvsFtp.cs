@@ -87,12 +87,12 @@ namespace VeldeDex
                     }
                     else
                     {
-                        // Same order rule as the mail job: the first <mm> takes the month, and
-                        // later tokens are never reached.
+                        // Same order rule as the mail job: the first <mm> takes the month, and a
+                        // later <mm> the minutes.
                         nomeFile = nomeFile.Replace("<yyyy>", DateTime.Now.ToString("yyy"));
-                        nomeFile = nomeFile.Replace("<mm>", DateTime.Now.ToString("MM"));
+                        nomeFile = new System.Text.RegularExpressions.Regex("<mm>").Replace(nomeFile, DateTime.Now.ToString("MM"), 1);
                         nomeFile = nomeFile.Replace("<dd>", DateTime.Now.ToString("dd"));
-                        nomeFile = nomeFile.Replace("<hh>", DateTime.Now.ToString("hh"));
+                        nomeFile = nomeFile.Replace("<hh>", DateTime.Now.ToString("HH"));
                         nomeFile = nomeFile.Replace("<mm>", DateTime.Now.ToString("mm"));
                     }
                     if (Sftp== "True")
