@@ -109,15 +109,15 @@ namespace VeldeDex
                         Directory.CreateDirectory("Temp");
                         File.WriteAllBytes(strNomeCompleto, cvsData);
 
-                        // A failed upload only logs the error text, at Info level, and the
-                        // temporary file is still deleted.
+                        // A failed upload logs the error text as an error, and the temporary file
+                        // is still deleted.
                         if (due_sftp.UploadFile(Path, strNomeCompleto))
                         {
                             logger.Info("CvsSFTP - Upload FTO OK.");
                         }
                         else
                         {
-                            logger.Info(due_sftp.GetErrorDescription());
+                            logger.Error(due_sftp.GetErrorDescription());
                         }
                         if (File.Exists(strNomeCompleto))
                         {
