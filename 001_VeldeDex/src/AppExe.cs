@@ -28,11 +28,11 @@ namespace VeldeDex
                 // list is passed.
                 if (!string.IsNullOrEmpty(parameters))
                 {
-                    System.Diagnostics.Process.Start(path, parameters);
+                    System.Diagnostics.Process.Start(path, parameters)?.Dispose();
                 }
                 else
                 {
-                    System.Diagnostics.Process.Start(path);
+                    System.Diagnostics.Process.Start(path)?.Dispose();
                 }
             }
             catch (Exception exc)

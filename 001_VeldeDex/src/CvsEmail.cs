@@ -106,25 +106,26 @@ namespace VeldeDex
                     }
                     string NomeCompleto = nomeFile+ ".csv";
 
-                    MailMessage mail = new MailMessage(from, to);
-                    SmtpClient smtpClient = new SmtpClient();
+                    using (MailMessage mail = new MailMessage(from, to))
+                    using (SmtpClient smtpClient = new SmtpClient())
+                    {
+                        smtpClient.EnableSsl = ckSSL== "True";
+                        // A missing or non-numeric port throws here, and the error is only logged.
+                        smtpClient.Port = int.Parse(Port);
+                        smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
+                        // Credentials are always set, so the default credentials are never used.
+                        smtpClient.Credentials = new NetworkCredential(Username, PasswordMail);
+                        smtpClient.Host = Host;
+                        mail.Subject = subject;
+                        mail.IsBodyHtml = false;
 
-                    smtpClient.EnableSsl = ckSSL== "True";
-                    // A missing or non-numeric port throws here, and the error is only logged.
-                    smtpClient.Port = int.Parse(Port);
-                    smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
-                    // Credentials are always set, so the default credentials are never used.
-                    smtpClient.Credentials = new NetworkCredential(Username, PasswordMail);
-                    smtpClient.Host = Host;
-                    mail.Subject = subject;
-                    mail.IsBodyHtml = false;
+                        Attachment attachment = new Attachment(new MemoryStream(cvsData), NomeCompleto);
 
-                    Attachment attachment = new Attachment(new MemoryStream(cvsData), NomeCompleto);
+                        mail.Attachments.Add(attachment);
 
-                    mail.Attachments.Add(attachment);
-
-                    mail.Body = body;
-                    smtpClient.Send(mail);
+                        mail.Body = body;
+                        smtpClient.Send(mail);
+                    }
                 }
                 catch (Exception Exc)
                 {

@@ -134,9 +134,11 @@ namespace VeldeDex
                         // Sending the length first tells the server the upload size before any
                         // data is written.
                         requestFileFtp.ContentLength = cvsData.Length;
-                        Stream ftpStream = requestFileFtp.GetRequestStream();
-                        ftpStream.Write(cvsData, 0, cvsData.Length);
-                        ftpStream.Close();
+                        using (Stream ftpStream = requestFileFtp.GetRequestStream())
+                        {
+                            ftpStream.Write(cvsData, 0, cvsData.Length);
+                            ftpStream.Close();
+                        }
                         // Reading the response completes the transfer; an FTP error status throws
                         // here and is only logged.
                         FtpWebResponse response = (FtpWebResponse)requestFileFtp.GetResponse();

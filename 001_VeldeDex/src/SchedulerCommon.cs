@@ -299,8 +299,10 @@ namespace VeldeDex
             {
                 string cheSql = String.Format("SELECT * from UPD");
                 conn.Open();
-                System.Data.SQLite.SQLiteCommand command = new System.Data.SQLite.SQLiteCommand(cheSql, conn);
-                res = command.ExecuteScalar();
+                using (System.Data.SQLite.SQLiteCommand command = new System.Data.SQLite.SQLiteCommand(cheSql, conn))
+                {
+                    res = command.ExecuteScalar();
+                }
                 conn.Close();
             }
 
