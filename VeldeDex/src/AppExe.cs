@@ -18,7 +18,6 @@ namespace VeldeDex
         {
             try
             {
-                var key = context.JobDetail.Key;
                 var dataMap = context.JobDetail.JobDataMap;
 
                 string path= dataMap.GetString("tbExePercorsoProcesso");

@@ -21,7 +21,6 @@ namespace VeldeDex
 
         public async Task Execute(IJobExecutionContext context)
         {
-            var key = context.JobDetail.Key;
             var dataMap = context.JobDetail.JobDataMap;
 
             string Istanza = dataMap.GetString("tbEMAILSQLIstanza");

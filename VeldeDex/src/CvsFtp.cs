@@ -20,7 +20,6 @@ namespace VeldeDex
 
         public async Task Execute(IJobExecutionContext context)
         {
-            var key = context.JobDetail.Key;
             var dataMap = context.JobDetail.JobDataMap;
 
             string Istanza = dataMap.GetString("tbFTPSQLIstanza");
@@ -106,7 +105,7 @@ namespace VeldeDex
                         // upload.
                         string strNomeCompleto = ".\\"+ strPercorsoCorrente + "\\" + nomeFile + ".csv";
 
-                        Directory.CreateDirectory("Temp");
+                        Directory.CreateDirectory(strPercorsoCorrente);
                         File.WriteAllBytes(strNomeCompleto, cvsData);
 
                         // A failed upload logs the error text as an error, and the temporary file
@@ -141,7 +140,7 @@ namespace VeldeDex
                         }
                         // Reading the response completes the transfer; an FTP error status throws
                         // here and is only logged.
-                        FtpWebResponse response = (FtpWebResponse)requestFileFtp.GetResponse();
+                        WebResponse response = requestFileFtp.GetResponse();
                         response.Close();
                         logger.Info("CvsFtp - Upload FTO OK.");
                     }

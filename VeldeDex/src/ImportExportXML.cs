@@ -16,7 +16,6 @@ namespace VeldeDex
 
         public async Task Execute(IJobExecutionContext context)
         {
-            var key = context.JobDetail.Key;
             var dataMap = context.JobDetail.JobDataMap;
 
             string Istanza = dataMap.GetString("tbXMLSQLIstanza");
@@ -34,7 +33,7 @@ namespace VeldeDex
             {
                 // The import work is done by constructing this object; if it throws, the export is
                 // skipped.
-                Import import = new Import(conn, PercorsoFile, ckbGestioneVariantiAttiva,IDGruppoDatiUlteriori);
+                new Import(conn, PercorsoFile, ckbGestioneVariantiAttiva,IDGruppoDatiUlteriori);
                 Console.WriteLine("OK Import");
                 Export.ExportOrder(conn, PercorsoFile, null);
                 Console.WriteLine("OK Export");

@@ -20,7 +20,6 @@ namespace VeldeDex
 
         public async Task Execute(IJobExecutionContext context)
         {
-            var key = context.JobDetail.Key;
             var dataMap = context.JobDetail.JobDataMap;
 
             string Istanza = dataMap.GetString("tbSMSIstanza");
